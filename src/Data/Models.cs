@@ -67,3 +67,27 @@ public sealed record Customer(long Id, string Name, string? Phone)
     public string Label => (string.IsNullOrWhiteSpace(Name) ? "Customer" : Name)
         + (string.IsNullOrWhiteSpace(Phone) ? "" : " · " + Phone);
 }
+
+/// <summary>A product as management edits it, inactive ones included.</summary>
+public sealed record ManagedProduct(
+    long Id,
+    string Name,
+    string Type,
+    string? Category,
+    double Price,
+    double? CostPrice,
+    string? BaseUnit,
+    string? Barcode,
+    bool TrackStock,
+    bool IsActive);
+
+/// <summary>One business day's takings as this till recorded them.</summary>
+public sealed record LocalSales(
+    List<(string Label, int Count, double Amount)> ByMode,
+    double Total,
+    double Cash,
+    int ClosedTabs,
+    double ClosedTotal,
+    List<(string Name, double Qty, double Amount)> TopItems,
+    int OpenTabs,
+    double OpenTotal);

@@ -520,7 +520,7 @@ public static class Repo
         var byMode = Db.Rows(c,
             "SELECT p.mode, COUNT(*) AS n, SUM(p.amount) AS total FROM payments p WHERE p.paid_at >= $f AND p.paid_at < $to" + userPay +
             " GROUP BY p.mode ORDER BY total DESC", ("$f", from), ("$to", to), ("$u", userId))
-            .Select(r => (Label: Obremex.Core.Logic.PaymentModes.Label(Db.S(r, "mode") ?? ""), Count: (int)Db.L(r, "n"), Amount: Db.D(r, "total")))
+            .Select(r => (Label: PaymentModes.Label(Db.S(r, "mode") ?? ""), Count: (int)Db.L(r, "n"), Amount: Db.D(r, "total")))
             .ToList();
         var userTab = userId is null ? "" : " AND t.waiter_id = $u";
         var tabs = Db.Row(c, "SELECT COUNT(*) AS n, COALESCE(SUM(t.total_amount), 0) AS total FROM tabs t WHERE t.status = 'closed' AND t.closed_at >= $f AND t.closed_at < $to" + userTab,
@@ -537,7 +537,7 @@ public static class Repo
         var open = Db.Row(c, "SELECT COUNT(*) AS n, COALESCE(SUM(t.total_amount), 0) AS total FROM tabs t WHERE t.status = 'open'" + waitUser, ("$u", userId));
         // Cash is picked out by its display label, so any mode whose label matches cash's label is
         // added in too.
-        return new LocalSales(byMode, byMode.Sum(m => m.Amount), byMode.Where(m => m.Label == Obremex.Core.Logic.PaymentModes.Label("cash")).Sum(m => m.Amount), (int)Db.L(tabs, "n"), Db.D(tabs, "total"), top, (int)Db.L(open, "n"), Db.D(open, "total"));
+        return new LocalSales(byMode, byMode.Sum(m => m.Amount), byMode.Where(m => m.Label == PaymentModes.Label("cash")).Sum(m => m.Amount), (int)Db.L(tabs, "n"), Db.D(tabs, "total"), top, (int)Db.L(open, "n"), Db.D(open, "total"));
     }
 
     // -- Sync state (shown on the Sync tab and the tray) ------------------------------------------

@@ -31,7 +31,7 @@ public static class Auth
 
     /// Manager approval: the first management user that matches the name (if given) and the secret.
     public static User? Approve(string? usernameOrPin, string secret) =>
-        Repo.Users(all: true)
+        Repo.Users(activeOnly: false)
             .Where(u => u.IsManagement)
             .FirstOrDefault(u =>
                 (string.IsNullOrEmpty(usernameOrPin) || string.Equals(u.Username, usernameOrPin, StringComparison.OrdinalIgnoreCase))

@@ -36,8 +36,8 @@ public static class Pricing
         return new Result(unitPrice, pkg, (unitPrice + pkg) * qty, cost, bucketSize, bucket, exchange);
     }
 
-    public static (double Subtotal, double CostTotal, double Discount, double Total) Totals(
-        IEnumerable<(double LineTotal, double CostPriceSnapshot)> lines, double riderCost, string discountType, double discountValue)
+    public static (double Subtotal, double PackagingTotal, double DiscountAmount, double Total) Totals(
+        IEnumerable<(double LineTotal, double Packaging)> lines, double riderCost, string discountType, double discountValue)
     {
         double subtotal = 0, costTotal = 0;
         foreach (var (lt, cos) in lines)

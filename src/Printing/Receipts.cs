@@ -1,4 +1,5 @@
 using Obremex.Core.Data;
+using Obremex.Core.Text;
 
 namespace Obremex.Core.Printing;
 
