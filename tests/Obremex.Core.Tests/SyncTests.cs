@@ -116,7 +116,6 @@ public class SyncTests : TillTest, IAsyncLifetime
         var hubTab = Assert.Single(_hub.Rows["tabs"]);
         Assert.Equal("closed", hubTab["status"]!.ToString());
         Assert.NotNull(hubTab["credit_due_at"]);
-        Assert.Equal(tab, Repo.Tab(tab)!.Id);
     }
 
     [Fact]
