@@ -18,7 +18,7 @@ public static class HubServer
         {
             var body = req.HasJsonContentType() ? (await JsonNode.ParseAsync(req.Body))?.AsObject() : null;
             JsonObject answer;
-            lock (hub) answer = hub.Handle(endpoint, req.Query["biz"], req.Query["secret"], req.Query, body ?? []);
+            lock (hub) answer = hub.Handle(endpoint, req.Query, body ?? []);
             return Results.Text(answer.ToJsonString(), "application/json");
         });
         return app;
@@ -52,10 +52,10 @@ public sealed class HubData
 
     private string Slug => Text(_seed["tenant"]!["slug"])!;
 
-    public JsonObject Handle(string endpoint, string? biz, string? secret, IQueryCollection query, JsonObject body)
+    public JsonObject Handle(string endpoint, IQueryCollection query, JsonObject body)
     {
-        if (endpoint == "hub_pair.php") return Pair(biz, query["code"]);
-        if (biz != Slug || _secret is null || secret != _secret) return Refuse("Unknown business or wrong secret.");
+        if (endpoint == "hub_pair.php") return Pair(query["biz"], query["code"]);
+        if (query["biz"] != Slug || _secret is null || query["secret"] != _secret) return Refuse("Unknown business or wrong secret.");
         return endpoint switch
         {
             "hub_export.php" => Export(),
