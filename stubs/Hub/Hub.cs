@@ -74,7 +74,8 @@ public sealed class HubData
     private JsonObject Pair(string? biz, string? code)
     {
         if (biz != Slug || code != Text(_seed["pairing_code"])) return Refuse("Wrong business or pairing code.");
-        _secret = Guid.NewGuid().ToString("N");
+        // The secret is the business's: made at the first pairing, then handed to every till.
+        _secret ??= Guid.NewGuid().ToString("N");
         return new() { ["ok"] = true, ["secret"] = _secret };
     }
 

@@ -50,13 +50,16 @@ public class SyncTests : TillTest, IAsyncLifetime
     private long HubTab(string table) => N(_hub.Rows["tabs"].Single(t => t["table_number"]?.ToString() == table)["id"]);
 
     [Fact]
-    public async Task Pairing_gives_the_secret_for_the_right_code_only()
+    public async Task Pairing_gives_the_business_secret_for_the_right_code_only()
     {
-        var (ok, secret, error) = await SyncService.PairAsync(_url, "sunset", "482913");
-        Assert.True(ok && secret is { Length: > 0 } && error is null);
+        Assert.Equal("Not set up yet.", await SyncService.RunAsync());
+        await PairAndDownload();
+        // A second till pairs; the first still syncs with the secret it was given.
+        Assert.Equal((true, AppSettings.Current.Secret, null), await SyncService.PairAsync(_url, "sunset", "482913"));
+        Repo.OpenTab(1, "3", 2, false, null);
+        Assert.Equal("Sent 1 change.", await SyncService.RunAsync());
         Assert.Equal((false, null, "Wrong business or pairing code."), await SyncService.PairAsync(_url, "sunset", "000000"));
         Assert.StartsWith("Couldn't reach the server", (await SyncService.PairAsync("http://127.0.0.1:1", "sunset", "482913")).error);
-        Assert.Equal("Not set up yet.", await SyncService.RunAsync());
     }
 
     [Fact]
