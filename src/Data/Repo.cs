@@ -286,7 +286,7 @@ public static class Repo
             }
 
             var id = Db.Insert(cn, @"INSERT INTO order_items (tenant_id, tab_id, idempotency_key, product_id, product_name_snapshot, qty, unit_price_snapshot,
-                cost_price_snapshot, is_bucket, is_exchange, bucket_size_snapshot, packaging_cost_snapshot, line_total, kitchen_status, created_at, added_by)
+                cost_price_snapshot, is_bucket, is_exchange, bucket_size_snapshot, packaging_cost_snapshot, line_total, kitchen_status, created_at, performed_by)
                 VALUES ($t, $tab, $key, $p, $n, $q, $u, $cost, $b, $x, $bs, $pk, $lt, 'pending', $at, $by)",
                 ("$t", Db.L(tab, "tenant_id")), ("$tab", tabId), ("$key", Guid.NewGuid().ToString()),
                 ("$p", product.Id), ("$n", product.Name), ("$q", qty),

@@ -95,7 +95,8 @@ public class SyncTests : TillTest, IAsyncLifetime
         var customer = _hub.Rows["customers"].Single(c => c["name"]?.ToString() == "Tom");
         var hubTab = Assert.Single(_hub.Rows["tabs"]);
         Assert.Equal((N(customer["id"]), "closed", 16000L), (N(hubTab["customer_id"]), hubTab["status"]!.ToString(), N(hubTab["total_amount"])));
-        Assert.Equal(N(hubTab["id"]), N(Assert.Single(_hub.Rows["order_items"])["tab_id"]));
+        var line = Assert.Single(_hub.Rows["order_items"]);
+        Assert.Equal((N(hubTab["id"]), 2L), (N(line["tab_id"]), N(line["performed_by"])));
         Assert.All(_hub.Rows["payments"], p => Assert.Equal(N(hubTab["id"]), N(p["tab_id"])));
         Assert.Equal((0, 0), Repo.SyncBacklog());
         Assert.Equal("Up to date.", await SyncService.RunAsync());
