@@ -863,7 +863,7 @@ public static class SyncService
             ["recorded_by"] = recordedBy, ["notes"] = notes ?? "", ["entry_type"] = "delivery"
         };
         // Total cost is rounded to two decimals, for example 3 units at 1.005 gives 3.02.
-        if (unitCost != null) { payload["unit_cost"] = unitCost.Value; payload["total_cost"] = Math.Round(unitCost.Value * qty, 2); }
+        if (unitCost != null) { payload["unit_cost"] = unitCost.Value; payload["total_cost"] = Math.Round((decimal)unitCost.Value * (decimal)qty, 2); }
         return PostOnceAsync("hub_import.php", payload);
     }
 }

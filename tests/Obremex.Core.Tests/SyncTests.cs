@@ -210,12 +210,12 @@ public class SyncTests : TillTest, IAsyncLifetime
         var today = Clock.Now()[..10];
 
         Assert.Null(await SyncService.SaveStockCountAsync(101, today, 24, null, 1));
-        Assert.Null(await SyncService.ReceiveStockAsync(101, today, 3, 3500, "crate", 1));
+        Assert.Null(await SyncService.ReceiveStockAsync(101, today, 3, 1.005, "crate", 1));
         Assert.Equal("Unknown product.", await SyncService.SaveStockCountAsync(999, today, 1, null, 1));
         Assert.Equal("Unknown product.", await SyncService.ReceiveStockAsync(999, today, 1, null, null, 1));
 
         Assert.Equal(24, N(Assert.Single(_hub.StockCounts)["qty_counted"]));
-        Assert.Equal(10500, N(Assert.Single(_hub.Rows["daily_stock"])["total_cost"]));
+        Assert.Equal(3.02, Assert.Single(_hub.Rows["daily_stock"])["total_cost"]!.GetValue<double>());
     }
 
     [Fact]
