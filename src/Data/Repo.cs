@@ -316,6 +316,9 @@ public static class Repo
                 ("$id", itemId), ("$t", tabId));
             // An unknown or already removed item is ignored, so a double tap does no harm.
             if (item is null) return;
+            // A closed tab's lines were settled at close: removing one would change its total afterwards.
+            if (Db.Scalar(cn, "SELECT status FROM tabs WHERE id = $t", ("$t", tabId)) as string != "open")
+                throw new InvalidOperationException("This tab is already closed.");
 
             Db.Exec(cn, "DELETE FROM order_items WHERE id = $id", ("$id", itemId));
             // A pending insert never reached the cloud - drop its sync row.
@@ -448,8 +451,8 @@ public static class Repo
             if (Db.Exists(cn, "SELECT 1 FROM order_items WHERE tab_id = $t", ("$t", tabId))) return false;
             if (Db.Exists(cn, "SELECT 1 FROM payments WHERE tab_id = $t", ("$t", tabId))) return false;
             if (Db.Exists(cn, "SELECT 1 FROM sync_state WHERE local_table = 'tabs' AND local_id = $t AND status = 'synced'", ("$t", tabId))) return false;
-            // The status filter means a closed tab is never removed, but true is still returned
-            // even if no row was deleted.
+            // A closed (or unknown) tab is refused before the delete, so it keeps its pending sync row.
+            if (!Db.Exists(cn, "SELECT 1 FROM tabs WHERE id = $t AND status = 'open'", ("$t", tabId))) return false;
             Db.Exec(cn, "DELETE FROM tabs WHERE id = $t AND status = 'open'", ("$t", tabId));
             // Dropping the pending sync row keeps the queue from trying to upload a tab that no
             // longer exists.

@@ -108,6 +108,8 @@ public class TabTests : TillTest
 
         Assert.Throws<InvalidOperationException>(() => Repo.CloseTab(tab, [new("cash", 10000)], 3));
         Assert.Throws<InvalidOperationException>(() => Repo.AddItem(tab, P(101), 1, false, false, 2));
+        Assert.Throws<InvalidOperationException>(() => Repo.RemoveItem(tab, Repo.Items(tab)[0].Id));
+        Assert.Equal(10000, Repo.Tab(tab)!.Balance);
         Assert.Equal(40000, Repo.PaidTotal(tab));
 
         var settled = Repo.OpenTab(1, "7", 2, false, null);
