@@ -39,11 +39,11 @@ public static class Pricing
     public static (double Subtotal, double PackagingTotal, double DiscountAmount, double Total) Totals(
         IEnumerable<(double LineTotal, double Packaging)> lines, double riderCost, string discountType, double discountValue)
     {
-        double subtotal = 0, costTotal = 0;
-        foreach (var (lt, cos) in lines)
+        double subtotal = 0, packagingTotal = 0;
+        foreach (var (lineTotal, packaging) in lines)
         {
-            subtotal += lt;
-            costTotal += cos;
+            subtotal += lineTotal;
+            packagingTotal += packaging;
         }
         double discount = discountType switch
         {
@@ -51,6 +51,6 @@ public static class Pricing
             "amount" => Math.Min(subtotal, discountValue),
             _ => 0,
         };
-        return (subtotal, costTotal, discount, subtotal + riderCost - discount);
+        return (subtotal, packagingTotal, discount, subtotal + riderCost - discount);
     }
 }
