@@ -568,10 +568,10 @@ public static class SyncService
         {
             // The local tab is still open here; combined with a non-open cloud status this means
             // the cloud closed or paid it.
-            var cloudPaid = Db.Exists(c, "SELECT 1 FROM tabs WHERE id = $id AND status = 'open'", ("$id", localTabId.Value));
+            var localOpen = Db.Exists(c, "SELECT 1 FROM tabs WHERE id = $id AND status = 'open'", ("$id", localTabId.Value));
             // Closes the local copy only when nothing about this tab is waiting to go out, so a
             // local edit is never overwritten by the cloud's closing state.
-            if (cloudPaid && status != "open" && !TabHasPendingRows(c, localTabId.Value))
+            if (localOpen && status != "open" && !TabHasPendingRows(c, localTabId.Value))
             {
                 Db.Exec(c, "UPDATE tabs SET status = $s, closed_at = $ca, credit_due_at = $cd, credit_settled_at = $cs, complimentary_reason = COALESCE($comp, complimentary_reason) WHERE id = $id",
                     ("$s", status), ("$ca", J.Str(t, "closed_at")), ("$cd", J.Str(t, "credit_due_at")), ("$cs", J.Str(t, "credit_settled_at")),
@@ -582,7 +582,7 @@ public static class SyncService
             }
             // The local tab is closed but the cloud says open: treated as a reopen, again only
             // when no local change is pending.
-            if (!cloudPaid && status == "open" && !TabHasPendingRows(c, localTabId.Value))
+            if (!localOpen && status == "open" && !TabHasPendingRows(c, localTabId.Value))
             {
                 // Reopened on the cloud side and nothing edited here since.
                 // Payments the cloud no longer lists for it are removed here too.
@@ -601,12 +601,12 @@ public static class SyncService
                     Db.Exec(c, "DELETE FROM sync_state WHERE local_table = 'payments' AND local_id = $id", ("$id", Db.L(lp, "id")));
                 }
                 // Marks the tab as open again so the item and payment merge below runs for it.
-                cloudPaid = true;
+                localOpen = true;
                 changes++;
             }
             // Local tab is closed and the cloud agrees, or local edits are pending; either way the
             // local rows win this round.
-            if (!cloudPaid) return changes; // edited here since - keep ours, the edit goes out this run
+            if (!localOpen) return changes; // edited here since - keep ours, the edit goes out this run
         }
 
         // Items: add new, refresh changed, delete removed.
