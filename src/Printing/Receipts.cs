@@ -66,11 +66,11 @@ public static class Receipts
         e.Bold(true).Tall(true).Row("TOTAL " + t?.Currency, Money.Format(tab.Total)).Tall(false).Bold(false);
 
         // Negative payments are cash advanced to the customer; they are added to what is owed.
-        var cashs = pays.Where(x => x.Amount < 0).ToList();
-        foreach (var c in cashs) e.Row(c.Reference ?? "Cash advance", "+" + Money.Format(-c.Amount));
+        var advances = pays.Where(x => x.Amount < 0).ToList();
+        foreach (var c in advances) e.Row(c.Reference ?? "Cash advance", "+" + Money.Format(-c.Amount));
         // Subtracting the negative advances raises the total, e.g. 50.00 total with a -10.00
         // advance gives 60.00 to pay.
-        if (cashs.Count > 0) e.Bold(true).Row("TOTAL TO PAY", Money.Format(tab.Total - cashs.Sum(a => a.Amount))).Bold(false);
+        if (advances.Count > 0) e.Bold(true).Row("TOTAL TO PAY", Money.Format(tab.Total - advances.Sum(a => a.Amount))).Bold(false);
 
         var realPays = pays.Where(x => x.Amount > 0).ToList();
         if (realPays.Count > 0)
