@@ -1,5 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Obremex.Core.Logic;
+using Obremex.Core.Text;
 
 namespace Obremex.Core.Data;
 
@@ -332,7 +333,7 @@ public static class Repo
                 MarkPending(cn, "order_item_deletions", del);
             }
             RecalcTabTotals(cn, tabId);
-            Log.Write($"removed {Obremex.Core.Text.Money.Qty(Db.D(item, "qty"))} x {Db.S(item, "product_name_snapshot")} from tab {tabId}");
+            Log.Write($"removed {Money.Qty(Db.D(item, "qty"))} x {Db.S(item, "product_name_snapshot")} from tab {tabId}");
             Db.NotifyChanged();
         }
     }
@@ -344,7 +345,7 @@ public static class Repo
         Db.NotifyChanged();
     }
 
-    public static void RecalcTabTotals(Microsoft.Data.Sqlite.SqliteConnection c, long tabId)
+    public static void RecalcTabTotals(SqliteConnection c, long tabId)
     {
         // Packaging is passed as its per-unit snapshot times qty, so the tab's packaging total is
         // the sum of those.
@@ -398,9 +399,7 @@ public static class Repo
             // Exactly one of credit_due_at and credit_settled_at is set to the close time; the
             // other stays null, so a closed tab reads as either owing or settled.
             var creditDueAt = creditAmount > 0.01 ? now : null;
-            // The cast makes the conditional typed as string?, since the other branch is a bare
-            // null.
-            var creditSettledAt = creditAmount > 0.01 ? null : (string?)now;
+            var creditSettledAt = creditAmount > 0.01 ? null : now;
             Db.Exec(cn, "UPDATE tabs SET status = 'closed', closed_at = $at, credit_due_at = $cd, credit_settled_at = $cs WHERE id = $id",
                 ("$at", now), ("$cd", creditDueAt), ("$cs", creditSettledAt), ("$id", tabId));
 
@@ -422,8 +421,8 @@ public static class Repo
             // The payments, the status change and the queued cloud update commit together; an
             // exception before this rolls all of them back.
             tx.Commit();
-            Log.Write($"closed tab {tabId}: total {Obremex.Core.Text.Money.Format(Db.D(tab, "total_amount"))}, paid {Obremex.Core.Text.Money.Format(paidNow)}"
-                + (creditAmount > 0.01 ? $", {Obremex.Core.Text.Money.Format(creditAmount)} on credit" : ""));
+            Log.Write($"closed tab {tabId}: total {Money.Format(Db.D(tab, "total_amount"))}, paid {Money.Format(paidNow)}"
+                + (creditAmount > 0.01 ? $", {Money.Format(creditAmount)} on credit" : ""));
         }
         // Listeners are told only after the lock is released and the transaction is committed.
         Db.NotifyChanged();
@@ -535,9 +534,8 @@ public static class Repo
                 GROUP BY oi.product_name_snapshot ORDER BY amount DESC LIMIT 40", ("$f", from), ("$to", to), ("$u", userId))
             .Select(r => (Name: Db.S(r, "name") ?? "", Qty: Db.D(r, "qty"), Amount: Db.D(r, "amount")))
             .ToList();
-        var waitUser = userId is null ? "" : " AND t.waiter_id = $u";
         // Open tabs are not limited by day: every tab still open counts, however old.
-        var open = Db.Row(c, "SELECT COUNT(*) AS n, COALESCE(SUM(t.total_amount), 0) AS total FROM tabs t WHERE t.status = 'open'" + waitUser, ("$u", userId));
+        var open = Db.Row(c, "SELECT COUNT(*) AS n, COALESCE(SUM(t.total_amount), 0) AS total FROM tabs t WHERE t.status = 'open'" + userTab, ("$u", userId));
         // Cash is picked out by its display label, so any mode whose label matches cash's label is
         // added in too.
         return new LocalSales(byMode, byMode.Sum(m => m.Amount), byMode.Where(m => m.Label == PaymentModes.Label("cash")).Sum(m => m.Amount), (int)Db.L(tabs, "n"), Db.D(tabs, "total"), top, (int)Db.L(open, "n"), Db.D(open, "total"));
@@ -545,7 +543,7 @@ public static class Repo
 
     // -- Sync state (shown on the Sync tab and the tray) ------------------------------------------
 
-    public static void MarkPending(Microsoft.Data.Sqlite.SqliteConnection c, string table, long localId)
+    public static void MarkPending(SqliteConnection c, string table, long localId)
     {
         // INSERT OR IGNORE keeps a row that is already queued at its current status rather than
         // adding a second one.
