@@ -1,5 +1,4 @@
 using Obremex.Core.Data;
-using System.Security.Cryptography;
 
 namespace Obremex.Core.Logic;
 
@@ -19,7 +18,7 @@ public static class Auth
         {
             // Only the prefix changes; the salt and hash that follow stay the same.
             string h = phpHash.StartsWith("$2y$") ? "$2a$" + phpHash[4..] : phpHash;
-            return BCrypt.Net.BCrypt.Verify(plain, h, hashType: BCrypt.Net.HashType.SHA384);
+            return BCrypt.Net.BCrypt.Verify(plain, h);
         }
         catch { return false; }
     }
